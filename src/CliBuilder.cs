@@ -129,8 +129,10 @@ namespace Lantedex.Cli
 
             EvalVirtues(null, builtinVirtues);
 
-            // Help is printed here but parsing still continues afterwards.
+            // Help and the versions are printed here but parsing still continues afterwards.
             if (Help) PrintExtensions.Print(Usage(Title, Description, _Virtues));
+            if (Version) PrintExtensions.Print(Assembly.GetEntryAssembly().GetName().Version);
+            if (CliVersion) PrintExtensions.Print(Type.Assembly.GetName().Version);
         }
 
         /// <summary>

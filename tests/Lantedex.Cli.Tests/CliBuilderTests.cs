@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Lantedex.Cli;
 using Xunit;
 
@@ -166,6 +167,18 @@ namespace Lantedex.Cli.Tests
             {
                 CliBuilder.Usage = usage;
             }
+        }
+
+        [Fact]
+        public void VersionsPrintTheProgramAndCliAssemblyVersions()
+        {
+            Create<Options>(FlagTypes.LongAndShort, "--name", "Ada", "--cliversion");
+            Assert.Equal(typeof(CliBuilder).Assembly.GetName().Version + Environment.NewLine, output.ToString());
+
+            CliBuilder.CliVersion = false;
+            output.GetStringBuilder().Clear();
+            Create<Options>(FlagTypes.LongAndShort, "--name", "Ada", "--version");
+            Assert.Equal(Assembly.GetEntryAssembly().GetName().Version + Environment.NewLine, output.ToString());
         }
 
         [Fact]
