@@ -145,8 +145,7 @@ namespace Lantedex.Cli
         public Type MemberInfoType { get { return MemberInfo is PropertyInfo ? (MemberInfo as PropertyInfo).PropertyType : MemberInfo is FieldInfo ? (MemberInfo as FieldInfo).FieldType : null; } }
         /// <summary>
         /// Returns false for a null target, and also when MemberInfo is neither a property nor a
-        /// field. Otherwise it compares the current value with the type's default as object
-        /// references.
+        /// field. Otherwise it compares the current value with the type's default by value.
         /// </summary>
         public bool IsAssigned(object target)
         {
@@ -154,9 +153,9 @@ namespace Lantedex.Cli
             if (target != null)
             {
                 if (MemberInfo is PropertyInfo)
-                    result = (MemberInfo as PropertyInfo).GetValue(target, null) != MemberInfoType.Default();
+                    result = !Equals((MemberInfo as PropertyInfo).GetValue(target, null), MemberInfoType.Default());
                 else if (MemberInfo is FieldInfo)
-                    result = (MemberInfo as FieldInfo).GetValue(target) != MemberInfoType.Default();
+                    result = !Equals((MemberInfo as FieldInfo).GetValue(target), MemberInfoType.Default());
 
             }
             return result;
@@ -167,12 +166,12 @@ namespace Lantedex.Cli
         }
 
         /// <summary>
-        /// Equality rests only on MemberInfo. Two marks without a MemberInfo are never equal, even
-        /// the same instance compared with itself.
+        /// Equality rests only on MemberInfo. Two marks without a MemberInfo are never equal, unless
+        /// it is the same instance compared with itself.
         /// </summary>
         public override bool Equals(object obj)
         {
-            bool result = false;
+            bool result = ReferenceEquals(this, obj);
             CliAttributeAttribute dst = obj as CliAttributeAttribute;
             if (dst != null)
             {
@@ -183,11 +182,11 @@ namespace Lantedex.Cli
         }
 
         /// <summary>
-        /// The hash does not follow the MemberInfo-based equality.
+        /// The hash follows the MemberInfo-based equality.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return MemberInfo != null ? MemberInfo.GetHashCode() : base.GetHashCode();
         }
     }
 

@@ -92,9 +92,12 @@ namespace Lantedex.Cli
 
         public static TTarget Create<TTarget>(object[] @params, string title = null, string description = null, FlagTypes flags = FlagTypes.LongAndShort, params string[] args) where TTarget : class
         {
-            // The flag registry is static and rebuilt on each Create, so flags from a previous
-            // call never collide with this one.
+            // The flag registry and the built-in flags are static and reset on each Create, so
+            // flags and values from a previous call never carry over into this one.
             _Flags = new Dictionary<string, int>();
+            Help = Version = CliVersion = false;
+            SaveConfig = null;
+            LoadConfigs = null;
 
             Title = title ?? "Program Title";
             Description = description ?? "Program Description";
@@ -255,11 +258,14 @@ namespace Lantedex.Cli
         {
             // Scans Args from the first exact match of this flag up to the next token that is some
             // other known flag; the first element is the flag itself, so one element means no
-            // values followed it.
+            // values followed it. A token such as -Name=Ada or Name=Ada is first split into a flag
+            // ending in the equals sign and its value.
             for (int i = 0; i < virtue.Flags.Length; i++)
             {
                 string flag = virtue.Flags[i];
                 var values = Args
+                            .SelectMany(arg => _Flags.Keys.Where(flg => flg.EndsWith(EQUALS) && arg.StartsWith(flg) && arg != flg).Take(1)
+                                                .SelectMany(flg => new[] { flg, arg.Substring(flg.Length) }).DefaultIfEmpty(arg))
                             .SkipWhile(arg => arg != flag)
                             .TakeWhile(arg => !_Flags.Keys.Any(flg => (flag != flg) && flg == arg))
                             .ToArray();

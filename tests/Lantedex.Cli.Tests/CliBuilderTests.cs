@@ -57,6 +57,15 @@ namespace Lantedex.Cli.Tests
         public string Second { get; set; }
     }
 
+    public class Needs
+    {
+        [CliAttribute(Required = true)]
+        public int Count { get; set; }
+
+        [CliElement(Required = true)]
+        public bool Sure;
+    }
+
     public class Built
     {
         public Built(string prefix)
@@ -122,6 +131,9 @@ namespace Lantedex.Cli.Tests
             styles = Create<Styles>(FlagTypes.Java | FlagTypes.Microsoft, "-Name=", "a", "Number=", "b");
             Assert.Equal(new[] { "a", "b" }, new[] { styles.Name, styles.Number });
 
+            styles = Create<Styles>(FlagTypes.Java | FlagTypes.Microsoft, "-Name=a", "Number=b");
+            Assert.Equal(new[] { "a", "b" }, new[] { styles.Name, styles.Number });
+
             CliBuilder.Generators[FlagTypes.Posix] = name => new[] { "+" + name };
             Assert.Equal("a", Create<Styles>(FlagTypes.Posix, "+Name", "a").Name);
 
@@ -141,6 +153,10 @@ namespace Lantedex.Cli.Tests
         {
             var x = Assert.Throws<ArgumentException>(() => Create<Options>(FlagTypes.LongAndShort, "--count", "2"));
             Assert.Equal("missing required flag", x.Message);
+
+            // Value-type members still holding their type's default count as missing.
+            Assert.Throws<ArgumentException>(() => Create<Needs>(FlagTypes.LongAndShort, "--count", "2"));
+            Assert.Throws<ArgumentException>(() => Create<Needs>(FlagTypes.LongAndShort, "--sure"));
 
             // A bare number flag has no value, so the default applies.
             Assert.Equal(7, Create<Options>(FlagTypes.LongAndShort, "--name", "Ada", "--count").Count);
