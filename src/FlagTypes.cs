@@ -2,12 +2,10 @@ using System;
 
 namespace Lantedex.Cli
 {
-    using Flags = System.FlagsAttribute;
-    
     /// <summary>
     /// Bit values, so styles combine with |.
     /// </summary>
-    [@Flags]
+    [Flags]
     public enum FlagTypes
     {
         Undef = 0x0,
