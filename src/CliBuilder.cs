@@ -144,9 +144,7 @@ namespace Lantedex.Cli
         /// </summary>
         static TTarget Instantiate<TTarget>(object[] @params) where TTarget : class
         {
-            TTarget target = default(TTarget);
-
-            target = LoadConfigFiles<TTarget>(LoadConfigs);
+            TTarget target = LoadConfigFiles<TTarget>(LoadConfigs);
 
             // Constructor arguments are passed only when given, so the parameterless constructor
             // is used otherwise.
@@ -220,7 +218,7 @@ namespace Lantedex.Cli
             if (virtue.Flags.IsNullOrEmpty())
             {
                 var flags = new List<string>();
-                foreach (FlagTypes ft in ((Enum)virtue.FlagTypes).GetFlags())
+                foreach (FlagTypes ft in virtue.FlagTypes.GetFlags())
                 {
                     if (CliBuilder.Generators.ContainsKey(ft))
                     {
