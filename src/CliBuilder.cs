@@ -247,9 +247,9 @@ namespace Lantedex.Cli
             return virtue;
         }
 
-        static ICliVirtue[] LoadValues(ICliVirtue[] virtue)
+        static ICliVirtue[] LoadValues(ICliVirtue[] virtues)
         {
-            return virtue.Select(cli => { cli.Values = FindValues(cli); return cli; }).ToArray();
+            return virtues.Select(cli => { cli.Values = FindValues(cli); return cli; }).ToArray();
         }
 
         static object[] FindValues(ICliVirtue virtue)
