@@ -249,21 +249,31 @@ namespace Lantedex.Cli
 
         static ICliVirtue[] LoadValues(ICliVirtue[] virtues)
         {
-            return virtues.Select(cli => { cli.Values = FindValues(cli); return cli; }).ToArray();
+            var args = SplitAttachedValues(Args);
+
+            return virtues.Select(cli => { cli.Values = FindValues(cli, args); return cli; }).ToArray();
         }
 
-        static object[] FindValues(ICliVirtue virtue)
+        /// <summary>
+        /// A token such as -Name=Ada or Name=Ada is split into the known flag ending in the equals
+        /// sign and its value; every other token is kept as it is.
+        /// </summary>
+        static string[] SplitAttachedValues(string[] args)
+        {
+            return args.SelectMany(arg => _Flags.Keys.Where(flg => flg.EndsWith(EQUALS) && arg.StartsWith(flg) && arg != flg).Take(1)
+                                            .SelectMany(flg => new[] { flg, arg.Substring(flg.Length) }).DefaultIfEmpty(arg))
+                        .ToArray();
+        }
+
+        static object[] FindValues(ICliVirtue virtue, string[] args)
         {
             // Scans Args from the first exact match of this flag up to the next token that is some
             // other known flag; the first element is the flag itself, so one element means no
-            // values followed it. A token such as -Name=Ada or Name=Ada is first split into a flag
-            // ending in the equals sign and its value.
+            // values followed it.
             for (int i = 0; i < virtue.Flags.Length; i++)
             {
                 string flag = virtue.Flags[i];
-                var values = Args
-                            .SelectMany(arg => _Flags.Keys.Where(flg => flg.EndsWith(EQUALS) && arg.StartsWith(flg) && arg != flg).Take(1)
-                                                .SelectMany(flg => new[] { flg, arg.Substring(flg.Length) }).DefaultIfEmpty(arg))
+                var values = args
                             .SkipWhile(arg => arg != flag)
                             .TakeWhile(arg => !_Flags.Keys.Any(flg => (flag != flg) && flg == arg))
                             .ToArray();
